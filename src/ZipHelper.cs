@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.ComponentModel;
 using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 
 namespace FeedBack
 {
