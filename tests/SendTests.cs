@@ -22,11 +22,8 @@ namespace FeedBack.Tests
 
         private string RunProgram(string productId)
         {
-            string dbCache = Path.Combine(root, "App", "DBCache");
-            Directory.CreateDirectory(Path.Combine(dbCache, "sub"));
+            string dbCache = ZipHelperTests.MakeTree(Path.Combine(root, "App"));
             Directory.CreateDirectory(Path.Combine(root, "App", "Log"));
-            File.WriteAllText(Path.Combine(dbCache, "a.txt"), "alpha");
-            File.WriteAllText(Path.Combine(dbCache, "sub", "b.txt"), "beta");
             File.WriteAllText(Path.Combine(root, "App", "Log", "l1.log"), "log one");
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FeedBack.exe");
             ProcessStartInfo start = new ProcessStartInfo("mono", string.Format("\"{0}\" -S {1} -C \"Hello support\" -E support@example.org -P {2} -A \"{3}\"", exe, tag, productId, dbCache));
@@ -52,8 +49,7 @@ namespace FeedBack.Tests
             string zipFile = Path.Combine(root, "got.zip");
             File.WriteAllBytes(zipFile, Convert.FromBase64String(zip.Groups[1].Value));
             Assert.True(ZipHelper.UnZipFile(zipFile, Path.Combine(root, "got"), null));
-            Assert.Equal("alpha", File.ReadAllText(Path.Combine(root, "got", "DBCache", "a.txt")));
-            Assert.Equal("beta", File.ReadAllText(Path.Combine(root, "got", "DBCache", "sub", "b.txt")));
+            ZipHelperTests.AssertTree(Path.Combine(root, "got"));
             byte[] log = ZipHelper.UnZipInnerFile(Path.Combine(root, "got", "DBCache", "log.zip"), "l1.log");
             Assert.Equal("log one", System.Text.Encoding.UTF8.GetString(log));
             Assert.False(Directory.Exists(Path.Combine(root, "App", "NewLog")));

@@ -9,7 +9,7 @@ namespace FeedBack.Tests
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "zh" + Guid.NewGuid().ToString("N"));
 
-        private string MakeTree()
+        internal static string MakeTree(string root)
         {
             string dir = Path.Combine(root, "DBCache");
             Directory.CreateDirectory(Path.Combine(dir, "sub"));
@@ -18,7 +18,7 @@ namespace FeedBack.Tests
             return dir;
         }
 
-        private static void AssertTree(string dir)
+        internal static void AssertTree(string dir)
         {
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(dir, "DBCache", "a.txt")));
             Assert.Equal("beta", File.ReadAllText(Path.Combine(dir, "DBCache", "sub", "b.txt")));
@@ -27,7 +27,7 @@ namespace FeedBack.Tests
         [Fact]
         public void ZipFileRoundTripsAndReportsProgress()
         {
-            string dir = MakeTree();
+            string dir = MakeTree(root);
             string file = Path.Combine(dir, "a.txt");
             string zip = Path.Combine(root, "a.zip");
             int last = 0;
@@ -39,7 +39,7 @@ namespace FeedBack.Tests
         [Fact]
         public void ZipDirectoryNamesEntriesFromFolderAndUnzipsBack()
         {
-            string dir = MakeTree();
+            string dir = MakeTree(root);
             string zip = Path.Combine(root, "out", "tree.zip");
             ZipHelper.ZipDirectory(dir, zip);
 
