@@ -37,7 +37,7 @@ namespace FeedBack
                     }
                     if (!String.IsNullOrEmpty(argName) && !String.IsNullOrEmpty(argValue))
                     {
-                        cmd.ArgPairs.Add(argName, argValue);
+                        cmd.ArgPairs[argName] = argValue;
                     }
                 }
                 argToken = NextToken(args, ref i);

@@ -36,13 +36,17 @@ namespace FeedBack
                 string configPath = activeParam.affixPath;
                 string logPath = configPath.Replace("DBCache", "Log");
                 string newLogPath = configPath.Replace("DBCache", "NewLog");
+                if (newLogPath == configPath)
+                {
+                    throw new DirectoryNotFoundException("No DBCache folder in " + configPath);
+                }
                 Directory.CreateDirectory(newLogPath);
 
                 foreach (string logFile in Directory.GetFiles(logPath))
                 {
                     try
                     {
-                        string newLogFile = logFile.Replace("Log", "NewLog");
+                        string newLogFile = Path.Combine(newLogPath, Path.GetFileName(logFile));
                         File.Copy(logFile, newLogFile);
                     }
                     catch

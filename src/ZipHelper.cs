@@ -20,14 +20,15 @@ namespace FeedBack
                 throw new FileNotFoundException("The specified file " + FileToZip + " could not be found. Zipping aborderd");
             }
 
-            FileStream StreamToZip = new FileStream(FileToZip, FileMode.Open, FileAccess.Read);
-            FileStream ZipFile = File.Create(ZipedFile);
+            using (FileStream StreamToZip = new FileStream(FileToZip, FileMode.Open, FileAccess.Read))
+            using (FileStream ZipFile = File.Create(ZipedFile))
+            {
+                ZipStream(StreamToZip, ZipFile, Path.GetFileName(FileToZip),
+                    compressionLevel, progressEvent);
 
-            ZipStream(StreamToZip, ZipFile, Path.GetFileName(FileToZip),
-                compressionLevel, progressEvent);
-
-            StreamToZip.Close();
-            ZipFile.Close();
+                StreamToZip.Close();
+                ZipFile.Close();
+            }
         }
 
         static public void ZipStream(Stream inStream, Stream outStream, string fileName,
@@ -82,27 +83,28 @@ namespace FeedBack
             }
 
             string ZipPath = Path.GetDirectoryName(ZipedFileName);
-            if (!Directory.Exists(ZipPath))
+            if (ZipPath != string.Empty && !Directory.Exists(ZipPath))
             {
                 Directory.CreateDirectory(ZipPath);
             }
 
             Crc32 crc = new Crc32();
-            ZipOutputStream OutPutStream = new ZipOutputStream(File.Create(ZipedFileName));
+            using (ZipOutputStream OutPutStream = new ZipOutputStream(File.Create(ZipedFileName)))
+            {
+                OutPutStream.SetLevel(6);
 
-            OutPutStream.SetLevel(6);
+                SourceDirectory = SourceDirectory.Replace('/', '\\').TrimEnd('\\');
 
-            SourceDirectory = SourceDirectory.Replace('/', '\\').TrimEnd('\\');
+                //ParentPath为SourceDirectory的父目录，在压缩时可以去掉得到的压缩包中的根目录
+                int pos = SourceDirectory.LastIndexOf('\\');
+                string ParentPath = SourceDirectory.Substring(0, pos + 1);
+                //递归压缩子目录
 
-            //ParentPath为SourceDirectory的父目录，在压缩时可以去掉得到的压缩包中的根目录
-            int pos = SourceDirectory.LastIndexOf('\\');
-            string ParentPath = SourceDirectory.Substring(0, pos + 1);
-            //递归压缩子目录
+                ZipDirectory(ParentPath, SourceDirectory, crc, OutPutStream);
 
-            ZipDirectory(ParentPath, SourceDirectory, crc, OutPutStream);
-
-            OutPutStream.Finish();
-            OutPutStream.Close();
+                OutPutStream.Finish();
+                OutPutStream.Close();
+            }
         }
 
         private static void ZipDirectory(string ParentPath, string SourceDirectory, Crc32 crc, ZipOutputStream OutPutStream)
@@ -132,7 +134,7 @@ namespace FeedBack
             byte[] buffer = new byte[fileStream.Length];
             fileStream.Read(buffer, 0, buffer.Length);
 
-            ZipEntry newEntry = new ZipEntry(FilePath.Replace(ParentPath, ""));
+            ZipEntry newEntry = new ZipEntry(FilePath.Substring(ParentPath.Length));
             newEntry.DateTime = DateTime.Now;
             newEntry.Size = fileStream.Length;
 
@@ -172,7 +174,7 @@ namespace FeedBack
 
                 while ((theEntry = s.GetNextEntry()) != null)
                 {
-                    if (innerFileName.Equals(theEntry.Name, StringComparison.InvariantCultureIgnoreCase) && theEntry.IsFile)
+                    if (innerFileName.Equals(theEntry.Name, StringComparison.InvariantCultureIgnoreCase) && theEntry.IsFile && IsInFolder(UnZipPath, theEntry.Name))
                     {
                         string directoryName = Path.Combine(UnZipPath, Path.GetDirectoryName(theEntry.Name));
                         string fileName = Path.GetFileName(theEntry.Name);
@@ -208,43 +210,51 @@ namespace FeedBack
             {
                 //读取压缩文件(zip文件)，准备解压缩
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-                ZipInputStream s = new ZipInputStream(File.OpenRead(file));
-                ZipEntry theEntry;
-
-                while ((theEntry = s.GetNextEntry()) != null)//解压文件到指定的目录
+                using (ZipInputStream s = new ZipInputStream(File.OpenRead(file)))
                 {
-                    string directoryName = Path.GetDirectoryName(theEntry.Name);//取得文件路径
+                    ZipEntry theEntry;
 
-                    string fileName = Path.GetFileName(theEntry.Name);//取得文件名
-
-                    if (directoryName != String.Empty)   //如果文件路径不为空，则创建文件夹
+                    while ((theEntry = s.GetNextEntry()) != null)//解压文件到指定的目录
                     {
-                        Directory.CreateDirectory(dir + directoryName);
-                    }
-
-                    if (fileName != String.Empty) //如果文件不为空，则进行解压缩
-                    {
-                        FileStream streamWriter = File.Create(dir + theEntry.Name);
-
-                        int size = 2048;
-                        byte[] data = new byte[2048];
-                        while (true)
+                        if (!IsInFolder(dir, theEntry.Name))
                         {
-                            size = s.Read(data, 0, data.Length);
-                            if (size > 0)
+                            continue;
+                        }
+
+                        string directoryName = Path.GetDirectoryName(theEntry.Name);//取得文件路径
+
+                        string fileName = Path.GetFileName(theEntry.Name);//取得文件名
+
+                        if (directoryName != String.Empty)   //如果文件路径不为空，则创建文件夹
+                        {
+                            Directory.CreateDirectory(Path.Combine(dir, directoryName));
+                        }
+
+                        if (fileName != String.Empty) //如果文件不为空，则进行解压缩
+                        {
+                            using (FileStream streamWriter = File.Create(Path.Combine(dir, theEntry.Name)))
                             {
-                                streamWriter.Write(data, 0, size);
-                            }
-                            else
-                            {
-                                break;
+                                int size = 2048;
+                                byte[] data = new byte[2048];
+                                while (true)
+                                {
+                                    size = s.Read(data, 0, data.Length);
+                                    if (size > 0)
+                                    {
+                                        streamWriter.Write(data, 0, size);
+                                    }
+                                    else
+                                    {
+                                        break;
+                                    }
+                                }
+                                streamWriter.Close();
                             }
                         }
-                        streamWriter.Close();
                     }
-                }
 
-                s.Close();
+                    s.Close();
+                }
                 return true;
             }
             catch (Exception)
@@ -319,6 +329,11 @@ namespace FeedBack
 
                 while ((theEntry = s.GetNextEntry()) != null)
                 {
+                    if (!IsInFolder(UnZipPath, theEntry.Name))
+                    {
+                        continue;
+                    }
+
                     string directoryName = Path.Combine(UnZipPath, Path.GetDirectoryName(theEntry.Name));
                     string fileName = Path.GetFileName(theEntry.Name);
                     if (!Directory.Exists(directoryName))
@@ -363,7 +378,7 @@ namespace FeedBack
 
                             streamWriter.Close();
 
-                            bRet = (sumRead > 0);
+                            bRet |= (sumRead > 0);
                         }
                     }
                 }
@@ -373,6 +388,13 @@ namespace FeedBack
                 s.Close();
             }
             return bRet;
+        }
+
+        // An entry name may only lead to a file inside the folder it is extracted to.
+        private static bool IsInFolder(string folder, string entryName)
+        {
+            string root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(Path.Combine(root, entryName)).StartsWith(root, StringComparison.Ordinal);
         }
     }
 }

@@ -20,13 +20,18 @@ namespace FeedBack.Tests
             return Directory.GetFiles(dir).Select(File.ReadAllText).Single(m => m.Contains("#" + tag + "#"));
         }
 
-        private string RunProgram(string productId)
+        private string RunProgram(string productId, string folder = "DBCache")
         {
             string dbCache = ZipHelperTests.MakeTree(Path.Combine(root, "App"));
+            string affix = Path.Combine(root, "App", folder);
+            if (affix != dbCache)
+            {
+                Directory.Move(dbCache, affix);
+            }
             Directory.CreateDirectory(Path.Combine(root, "App", "Log"));
             File.WriteAllText(Path.Combine(root, "App", "Log", "l1.log"), "log one");
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FeedBack.exe");
-            ProcessStartInfo start = new ProcessStartInfo("mono", string.Format("\"{0}\" -S {1} -C \"Hello support\" -E support@example.org -P {2} -A \"{3}\"", exe, tag, productId, dbCache));
+            ProcessStartInfo start = new ProcessStartInfo("mono", string.Format("\"{0}\" -S {1} -C \"Hello support\" -E support@example.org -P {2} -A \"{3}\"", exe, tag, productId, affix));
             start.UseShellExecute = false;
             using (Process p = Process.Start(start))
             {
@@ -59,6 +64,14 @@ namespace FeedBack.Tests
         public void ProductIdThatIsNoNumberSends1283()
         {
             Assert.Contains("#" + tag + "#1283#client:contact#", RunProgram("abc"));
+        }
+
+        [Fact]
+        public void FolderNotNamedDBCacheIsSentAndKept()
+        {
+            Assert.Contains("filename=\"Feedback.zip\"", RunProgram("1283", "Data"));
+            Assert.True(File.Exists(Path.Combine(root, "App", "Data", "sub", "b.txt")));
+            Assert.False(File.Exists(Path.Combine(root, "App", "Data", "log.zip")));
         }
 
         [Theory]

@@ -48,13 +48,29 @@ namespace FeedBack.Tests
             AssertTree(one);
 
             string two = Path.Combine(root, "two");
-            Assert.True(ZipHelper.UnZipFiles(zip, two + "/"));
+            Assert.True(ZipHelper.UnZipFiles(zip, two));
             AssertTree(two);
 
             string three = Path.Combine(root, "three");
             ZipHelper.UnZipInnerFile(zip, "DBCache/sub/b.txt", three);
             Assert.Equal("beta", File.ReadAllText(Path.Combine(three, "DBCache", "sub", "b.txt")));
             Assert.False(File.Exists(Path.Combine(three, "DBCache", "a.txt")));
+        }
+
+        [Fact]
+        public void UnzipKeepsEntriesInsideTheFolder()
+        {
+            Directory.CreateDirectory(root);
+            string zip = Path.Combine(root, "up.zip");
+            using (FileStream fs = File.Create(zip))
+            {
+                ZipHelper.ZipStream(new MemoryStream(new byte[] { 1 }), fs, "../up.txt", 6, null);
+            }
+            string dir = Path.Combine(root, "in");
+            ZipHelper.UnZipFile(zip, dir, null);
+            ZipHelper.UnZipFiles(zip, dir);
+            ZipHelper.UnZipInnerFile(zip, "../up.txt", dir);
+            Assert.False(File.Exists(Path.Combine(root, "up.txt")));
         }
 
         [Fact]
