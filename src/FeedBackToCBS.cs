@@ -43,7 +43,7 @@ namespace FeedBack
         private string cbsMail = string.Empty;
         private string port = string.Empty;
 
-        private FeedbackState feedSate;
+        private FeedbackState feedState;
 
         private string urlPath = "http://support.example/interface.php?m=smtpinfo";
 
@@ -112,20 +112,20 @@ namespace FeedBack
         /// <param name="cbsMail">receiver email</param>
         /// <param name="PID">Product ID</param>
         /// <param name="content">content</param>
-        /// <param name="freebackState">feedback kind</param>
-        public void SendMailToCBS(string userMail, string cbsMail, int PID, string content, FeedbackState freebackState)
+        /// <param name="feedbackState">feedback kind</param>
+        public void SendMailToCBS(string userMail, string cbsMail, int PID, string content, FeedbackState feedbackState)
         {
-            SendMailToCBS(userMail, cbsMail, PID, content, string.Empty, freebackState);
+            SendMailToCBS(userMail, cbsMail, PID, content, string.Empty, feedbackState);
         }
 
-        public void SendMailToCBS(string userMail, string cbsMail, int PID, string content, string affixPath, FeedbackState feebackState)
+        public void SendMailToCBS(string userMail, string cbsMail, int PID, string content, string affixPath, FeedbackState feedbackState)
         {
             this.userMail  = userMail;
             this.cbsMail   = cbsMail;
             this.pId       = PID;
             this.content   = content;
             this.affixPath = affixPath;
-            this.feedSate  = feebackState;
+            this.feedState = feedbackState;
 
             CheckUrl(urlPath);
 
@@ -151,7 +151,7 @@ namespace FeedBack
                     AddAffixPath(affixPath);
                 }
 
-                string subject = GeneratedMailHeaders(userMail, pId, feedSate);
+                string subject = GeneratedMailHeaders(userMail, pId, feedState);
                 SetMail(subject, content);
                 
                 if (Send() < 0)
@@ -166,13 +166,13 @@ namespace FeedBack
             }
         }
 
-        private static string GeneratedMailHeaders(string userMail, int PID, FeedbackState freebackState)
+        private static string GeneratedMailHeaders(string userMail, int PID, FeedbackState feedbackState)
         {
             string dataSourcefield = string.Empty;
             string showOfCbs       = string.Empty;
             string memo;
 
-            switch (freebackState)
+            switch (feedbackState)
             {
                 case FeedbackState.Feedback:
                     dataSourcefield = databaseSourcefield[0];
