@@ -244,7 +244,7 @@ namespace FeedBack
             if (!string.IsNullOrEmpty(result))
             {
                 OnDone(result);
-            };
+            }
         }
 
         private void webClient_DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)

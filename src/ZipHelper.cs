@@ -352,7 +352,8 @@ namespace FeedBack
                             {
                                 totalLen = s.Length;
                             }
-                            catch                            {
+                            catch
+                            {
                             }
                             while (true)
                             {
