@@ -235,7 +235,7 @@ namespace FeedBack
                             using (FileStream streamWriter = File.Create(Path.Combine(dir, theEntry.Name)))
                             {
                                 int size = 2048;
-                                byte[] data = new byte[2048];
+                                byte[] data = new byte[size];
                                 while (true)
                                 {
                                     size = s.Read(data, 0, data.Length);
